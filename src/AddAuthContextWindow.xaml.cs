@@ -38,11 +38,11 @@ namespace DefinitionLibrary.UI
             var authContextTypeName = e.authContext.GetType().Name;
             if (authContextTypeName.Contains("GitHub"))
             {
-                window = new Authenticate2(e.authContext);
+                window = new Authenticate2(e.authContext, e.locations, e.label);
             }
             else if (authContextTypeName.Contains("Graph"))
             {
-                window = new AuthenticateMicrosoftGraph(e.authContext);
+                window = new AuthenticateMicrosoftGraph(e.authContext, e.locations, e.label);
             }
 
             if (window != null)

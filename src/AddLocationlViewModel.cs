@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Drawing.Imaging;
 using DefinitionLibrary.Shared;
-using static DefinitionLibrary.Shared.UrlRegex;
 using Eto.Forms;
 using System.Linq;
 

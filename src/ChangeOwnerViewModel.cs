@@ -70,9 +70,8 @@ namespace DefinitionLibrary.UI
                     else {
                         newMaintainerEnabled = false;
                     }
-                    // Warning depends on the name but is never notified, so its text stays as
-                    // first shown.
                     this.OnPropertyChanged("CurrentNewMaintainer");
+                    this.OnPropertyChanged("Warning");
                     this.OnPropertyChanged("NewMaintainerEnabled");
                 }
             }

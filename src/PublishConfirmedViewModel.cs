@@ -26,7 +26,7 @@ namespace DefinitionLibrary.UI
 
         public override Revision ExampleRevision { get => revision; }
 
-        public override string DescriptionMarkdown { get => DescriptionMarkdown; }
+        public override string DescriptionMarkdown { get => null; }
 
         /// <summary>
         /// Example: "Foo v3 published successfully to Main | Windows", with " | owner" appended

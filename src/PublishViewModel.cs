@@ -359,7 +359,7 @@ namespace DefinitionLibrary.UI
                 LoadingMessage = loadingMsg;
             }
 
-            OnPropertyChanged("loadingMessage");
+            OnPropertyChanged("LoadingMessage");
             OnPropertyChanged("LoadingMessageVisibility");
             OnPropertyChanged("PublishItemsVisibility");
         }

@@ -112,9 +112,17 @@ namespace DefinitionLibrary.UI
             this.rhinoComputeTimeoutSeconds = rhinoComputeTimeoutSeconds;
             this.maxConcurrentRequests = maxConcurrentRequests;
             this.setHopsSettingsFn = setHopsSettingsFn;
+            this.trackingId = settings?.TrackingId;
 
             UpdateConnGroups();
         }
+
+        /// <summary>
+        /// The storage manager's factories, handed to the add-group, add-location and discovery
+        /// dialogs.
+        /// </summary>
+        public Func<string, string, string, string, IAuthenticationContext> AuthContextFactoryFn => rsm.CreateAuthenticationContext;
+        public Func<IAuthenticationContext, string, bool, IRemoteStorageLocation> LocationFactoryFn => rsm.CreateLocation;
 
         public ObservableCollection<ConnectionGroupViewModel> ConnGroups
         {
@@ -226,9 +234,7 @@ namespace DefinitionLibrary.UI
                 if (alteredTracking)
                 {
                     settings.TrackingId = trackingId;
-                    // SaveSettingsToFile only writes when altered is already true. This setter
-                    // never sets altered itself, so the value stays in memory until something else
-                    // marks the screen as altered.
+                    SetAsAltered();
                     SaveSettingsToFile();
                 }
             }
@@ -250,6 +256,7 @@ namespace DefinitionLibrary.UI
             set
             {
                 settings.TrackingConsent = value;
+                SetAsAltered();
                 OnPropertyChanged("AllowBasicTelemetry");
             }
         }
@@ -294,8 +301,8 @@ namespace DefinitionLibrary.UI
         }
 
         /// <summary>
-        /// This is only re-read when PropertyChanged is raised for CloseButtonText. The import path
-        /// sets altered without raising that notification.
+        /// This is only re-read when PropertyChanged is raised for CloseButtonText, which
+        /// SetAsAltered raises.
         /// </summary>
         public string CloseButtonText => !altered ? "Close" : "Save and Close";
 
@@ -331,10 +338,10 @@ namespace DefinitionLibrary.UI
                 var result = browseDialog.ShowDialog();
                 if (result == System.Windows.Forms.DialogResult.OK && !string.IsNullOrEmpty(browseDialog.SelectedPath))
                 {
-                    // The chosen folder is saved immediately through SaveSettingsToFile, which
-                    // still only writes if altered was already set.
+                    // The chosen folder is saved immediately through SaveSettingsToFile.
                     settings.DefaultDownloadDirectory = browseDialog.SelectedPath;
                     OnPropertyChanged("DownloadDirectory");
+                    SetAsAltered();
                     this.SaveSettingsToFile();
                 }
             }
@@ -352,6 +359,7 @@ namespace DefinitionLibrary.UI
                 {
                     settings.LogDirectory = browseDialog.SelectedPath;
                     OnPropertyChanged("LogsDirectory");
+                    SetAsAltered();
                     this.SaveSettingsToFile();
                 }
             }
@@ -458,7 +466,7 @@ namespace DefinitionLibrary.UI
 
             if (rsm.ReadSettings(this.settings))
             {
-                altered = true;
+                SetAsAltered();
 
                 // This writes the backing field instead of the TrackingId property. That way the
                 // imported ID is neither re-validated nor saved a second time, and the

@@ -52,6 +52,7 @@ namespace DefinitionLibrary.UI
             this.location = location;
             this.UpdateViewModelCallback = updateViewModelCallback;
             this.NavigationCallback = navigationCallback;
+            originallyChanged = Cand.ContainerNodes.Any(cn => cn.DocumentNode.IsModified || cn.DocumentNode.HasModifiedDescendants);
 
             ChangeCommand = new Eto.Forms.RelayCommand(async () => await Change());
             PreviousLocationCommand = new Eto.Forms.RelayCommand(() => PreviousLocation());

@@ -156,9 +156,7 @@ namespace DefinitionLibrary.UI
                     // context and the positioner are present. Item2 carries the error text.
                     if (prep == null || !prep.Item1 || prep.Item3 == null || prep.Item4 == null)
                     {
-                        // This sets the backing field directly, so no change notification is
-                        // raised for the message.
-                        loadingMessage = prep?.Item2 ?? "Error during loading, please see logs for details";
+                        LoadingMessage = prep?.Item2 ?? "Error during loading, please see logs for details";
                         logger?.Log("UpdateViewModelCallback preparation error", "Message", prep?.Item2 ?? "null");
                     }
                     else
