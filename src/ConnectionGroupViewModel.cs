@@ -326,6 +326,7 @@ namespace DefinitionLibrary.UI
                 Locations = new ObservableCollection<TLM>(locations);
             }
             OnPropertyChanged(nameof(Locations));
+            OnPropertyChanged(nameof(LocationsSummaryText));
         }
 
         private void RemoveLocation()

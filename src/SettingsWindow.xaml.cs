@@ -110,6 +110,10 @@ namespace DefinitionLibrary.UI
 
       UIHelper.Position(window, rhinoAppWindowHandle, Left, Top, Width, Height, logger);
       window.ShowDialog();
+
+      // A sign-in that saved new details changes what the settings hold.
+      if ((window as Authenticate2)?.NeedsSaving == true || (window as AuthenticateMicrosoftGraph)?.NeedsSaving == true)
+        viewModel.SetAsAltered();
     }
 
     private void OnNewConnectionGroup(object sender, AddNewConnectionGroupWindowArgs e)

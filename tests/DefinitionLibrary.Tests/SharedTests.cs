@@ -146,6 +146,7 @@ namespace DefinitionLibrary.Tests
         }
     }
 
+    [Collection("AppData")]
     public class SettingsTests
     {
         static Settings Sample() => new Settings
