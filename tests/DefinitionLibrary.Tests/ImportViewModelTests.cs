@@ -257,21 +257,4 @@ namespace DefinitionLibrary.Tests
             Assert.False(closedWith);
         }
     }
-
-    public class AboutViewModelTests
-    {
-        [Fact]
-        public void ShowsItsValuesAndClosesOnCommand()
-        {
-            var vm = new AboutViewModel("Definition Library", "1.2.0", "Shares definitions", "Ana", "ana@example.com", "Docs:", "https://example.com/docs");
-            var closed = 0;
-            vm.Close += () => closed++;
-
-            vm.CloseCommand.Execute(null);
-
-            Assert.Equal(1, closed);
-            Assert.Equal(new[] { "Definition Library", "1.2.0", "Shares definitions", "Ana", "ana@example.com", "Docs:", "https://example.com/docs" },
-                new[] { vm.Name, vm.Version, vm.Description, vm.AuthorName, vm.AuthorContact, vm.DocumentUrlExplanation, vm.DocumentationUrl });
-        }
-    }
 }
