@@ -16,6 +16,7 @@ namespace DefinitionLibrary.Tests
         readonly Mock<IRemoteStorageLocation> other = Fakes.Location("https://github.com/o/other", label: "Other");
         readonly Mock<IRemoteStorageManager> rsm;
         readonly Mock<ICanvasContext> cc = new Mock<ICanvasContext>();
+        readonly List<Tuple<MetaData, int>> library = new List<Tuple<MetaData, int>>();
         Func<ICanvasDocumentNode, string, string, string, IFileLogger, Guid?> addCluster = (n, name, nick, description, log) => null;
 
         static MetaData Md(string name, string slug, int version, ContentFormat format, string maintainer, params string[] tags) =>
@@ -31,12 +32,10 @@ namespace DefinitionLibrary.Tests
             rsm.Setup(r => r.GetLocationByIndex(1)).Returns(other.Object);
             var boxFrame = Md("Box Frame", "box-frame", 2, ContentFormat.GhFile, "me", "Facade");
             boxFrame.Clusterable = true;
-            rsm.Setup(r => r.GetMetaData()).ReturnsAsync(new List<Tuple<MetaData, int>>
-            {
-                Tuple.Create(boxFrame, 0),
-                Tuple.Create(Md("Boxes", "boxes", 1, ContentFormat.GhFile, "bo", "Roof"), 1),
-                Tuple.Create(Md("Script Tool", "script-tool", 3, ContentFormat.Definition, "me"), 0),
-            });
+            library.Add(Tuple.Create(boxFrame, 0));
+            library.Add(Tuple.Create(Md("Boxes", "boxes", 1, ContentFormat.GhFile, "bo", "Roof"), 1));
+            library.Add(Tuple.Create(Md("Script Tool", "script-tool", 3, ContentFormat.Definition, "me"), 0));
+            rsm.Setup(r => r.GetMetaData()).ReturnsAsync(library);
             rsm.Setup(r => r.GetAllLatestAuthoringInfo()).ReturnsAsync(new Dictionary<int, List<PRAuthorDateSummary>>
             {
                 { 0, new List<PRAuthorDateSummary> { new PRAuthorDateSummary { Slug = "box-frame", AuthorNamesByLogin = new Dictionary<string, string> { { "al", "Al Author" } }, Date = new DateTime(2024, 5, 1) } } },
@@ -216,8 +215,11 @@ namespace DefinitionLibrary.Tests
         public async Task RemoveDefinition_HidesTheSlugAndRaisesDefinitionRemoved()
         {
             team.Setup(l => l.RemoveDefinition("box-frame")).ReturnsAsync(true);
+            library.Add(Tuple.Create(Md("Box Frame", "box-frame", 1, ContentFormat.GhFile, "bo"), 1));
             var vm = Loaded();
-            var row = Select(vm, "Box Frame");
+            Assert.Equal(2, vm.SearchResults.Count(r => r.Slug == "box-frame"));
+            var row = vm.SearchResults.Single(r => r.Slug == "box-frame" && r.LocationIndex == 0);
+            vm.SelectedSearchResult = row;
             Assert.True(vm.RemoveDefinitionEnabled);
             UpdateRemoveEventArgs removed = null;
             vm.DefinitionRemoved += (s, e) => removed = (UpdateRemoveEventArgs)e;
