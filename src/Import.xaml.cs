@@ -73,9 +73,8 @@ namespace DefinitionLibrary.UI
       if (row == null)
         return;
 
-      string maintainerName = null;
-      if (row.Maintainer == null || ViewModel.UserNamesByLogin == null || !ViewModel.UserNamesByLogin.TryGetValue(row.Maintainer, out maintainerName))
-        maintainerName = row.Maintainer;
+      var maintainerName = row.Maintainer != null && ViewModel.UserNamesByLogin?.ContainsKey(row.Maintainer) == true
+        ? ViewModel.UserNamesByLogin[row.Maintainer] : row.Maintainer;
 
       var changeOwner = new ChangeOwner(row.Name, maintainerName,
         ViewModel.OtherCollaboratorsLoginsByName(row.LocationIndex) ?? new Dictionary<string, string>());
