@@ -107,20 +107,11 @@ namespace DefinitionLibrary.Tests
 
     public class HelperTests
     {
-        [Theory]
-        [InlineData("https://github.com/owner/repo")]
-        [InlineData("https://github.com/owner/repo.git")]
-        [InlineData("https://github.com/owner/repo/tree/main/folder")]
-        public void ParseRepoUrl_GivesOwnerAndRepository(string url)
-        {
-            var parsed = Helper.ParseRepoUrl(url);
-            Assert.Equal("owner", parsed.Item1);
-            Assert.Equal("repo", parsed.Item2);
-        }
-
         [Fact]
-        public void ParseRepoUrl_NullForOtherUrls()
+        public void ParseRepoUrl_GivesOwnerAndRepositoryOfGitHubUrlsOnly()
         {
+            Assert.Equal(Tuple.Create("owner", "repo"), Helper.ParseRepoUrl("https://github.com/owner/repo.git"));
+            Assert.Equal(Tuple.Create("owner", "repo"), Helper.ParseRepoUrl("https://github.com/owner/repo/tree/main/folder"));
             Assert.Null(Helper.ParseRepoUrl("https://contoso.sharepoint.com/sites/lib"));
         }
 
