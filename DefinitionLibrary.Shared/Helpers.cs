@@ -28,12 +28,17 @@ namespace DefinitionLibrary.Shared
 
         /// <summary>
         /// Owner and repository of a GitHub URL, e.g. https://github.com/owner/repo.git gives
-        /// ("owner", "repo"); null when the URL is not a repository URL.
+        /// ("owner", "repo"); for any other library URL or folder path, its two last segments.
+        /// Null when there are fewer than two.
         /// </summary>
         public static Tuple<string, string> ParseRepoUrl(string url)
         {
-            var match = repoUrlRegex.Match(url?.Trim() ?? "");
-            return match.Success ? Tuple.Create(match.Groups["owner"].Value, match.Groups["repo"].Value) : null;
+            url = url?.Trim() ?? "";
+            var match = repoUrlRegex.Match(url);
+            if (match.Success)
+                return Tuple.Create(match.Groups["owner"].Value, match.Groups["repo"].Value);
+            var segments = url.Split(new[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries);
+            return segments.Length < 2 ? null : Tuple.Create(segments[segments.Length - 2], segments[segments.Length - 1]);
         }
 
         public static void SaveSettings(Settings settings)

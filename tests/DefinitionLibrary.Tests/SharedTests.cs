@@ -108,11 +108,12 @@ namespace DefinitionLibrary.Tests
     public class HelperTests
     {
         [Fact]
-        public void ParseRepoUrl_GivesOwnerAndRepositoryOfGitHubUrlsOnly()
+        public void ParseRepoUrl_GivesOwnerAndRepositoryOfGitHubUrlsAndLastTwoSegmentsOfOthers()
         {
             Assert.Equal(Tuple.Create("owner", "repo"), Helper.ParseRepoUrl("https://github.com/owner/repo.git"));
             Assert.Equal(Tuple.Create("owner", "repo"), Helper.ParseRepoUrl("https://github.com/owner/repo/tree/main/folder"));
-            Assert.Null(Helper.ParseRepoUrl("https://contoso.sharepoint.com/sites/lib"));
+            Assert.Equal(Tuple.Create("Shared Documents", "lib"), Helper.ParseRepoUrl("https://contoso.sharepoint.com/sites/team/Shared Documents/lib/"));
+            Assert.Equal(Tuple.Create("team", "definitions"), Helper.ParseRepoUrl(@"\\server\share\team\definitions"));
         }
 
         [Fact]
