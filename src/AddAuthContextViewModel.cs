@@ -317,8 +317,8 @@ namespace DefinitionLibrary.UI
                 }
 
                 isDefaultChecked = value;
-                // Keeps the two radio options mutually exclusive; the IsCustomChecked setter sees
-                // the value it already holds, so it does not reset the context again.
+                // Keeps the two radio options mutually exclusive; a signed-in context was already
+                // reset above, so the IsCustomChecked setter does not reset it again.
                 IsCustomChecked = !value;
 
                 if (isDefaultChecked && !string.IsNullOrEmpty(clientId))
@@ -344,7 +344,7 @@ namespace DefinitionLibrary.UI
             {
                 // if about to reset state because of changed context type
                 // reset the authcontext object
-                if (isDefaultChecked != value && NewContext != null && NewContext.State == AuthState.Authenticated)
+                if (isCustomChecked != value && NewContext != null && NewContext.State == AuthState.Authenticated)
                 {
                     NewContext.ResetAuth();
                     NewContext = null;
