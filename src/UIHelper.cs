@@ -97,7 +97,8 @@ namespace DefinitionLibrary.UI
       var boldRegex = new Regex(@"\*\*(?<text>[^\*]+)\*\*|__(?<text>[^_]+)__");
       var italicRegex = new Regex(@"\*(?<text>[^\*]+)\*|_(?<text>[^_]+)_");
       var subscriptRegex = new Regex(@"<sub>(?<text>.*?)</sub>", RegexOptions.Singleline);
-      // A bare URL runs to the next whitespace, so trailing punctuation becomes part of the link.
+      // A bare URL runs to the next whitespace, so trailing punctuation becomes part of it; text
+      // that is then no URI, such as "https://example.com)", is shown as plain text.
       var urlRegex = new Regex(@"http[s]?://[^\s]+");
       var lineBreakRegex = new Regex(@"\r\n|\n");
 
@@ -162,21 +163,35 @@ namespace DefinitionLibrary.UI
           var url = firstMatch.Groups["url"].Value.TrimEnd('\r');
           var linkText = firstMatch.Groups["text"].Value.TrimEnd('\r');
           url = RestoreEscapedPlaceholders(url, placeholders);
-          // The regex requires an http or https prefix, but new Uri still throws on other
-          // malformed text, and nothing here catches it.
-          var hyperlink = new Hyperlink { NavigateUri = new Uri(url) };
-          ParseAndAddInlines(hyperlink.Inlines, linkText, placeholders);
-          hyperlink.RequestNavigate += Hyperlink_RequestNavigate;
-          inlines.Add(hyperlink);
+          // The regex requires an http or https prefix, but other malformed text is no URI: its
+          // link text is then shown without a link.
+          if (!Uri.TryCreate(url, UriKind.Absolute, out var linkUri))
+          {
+            ParseAndAddInlines(inlines, linkText, placeholders);
+          }
+          else
+          {
+            var hyperlink = new Hyperlink { NavigateUri = linkUri };
+            ParseAndAddInlines(hyperlink.Inlines, linkText, placeholders);
+            hyperlink.RequestNavigate += Hyperlink_RequestNavigate;
+            inlines.Add(hyperlink);
+          }
         }
         else if (firstMatch == matches[6])
         {
           // URL
           var url = firstMatch.Value.TrimEnd('\r');
           url = RestoreEscapedPlaceholders(url, placeholders);
-          var hyperlink = new Hyperlink(new Run(url)) { NavigateUri = new Uri(url) };
-          hyperlink.RequestNavigate += Hyperlink_RequestNavigate;
-          inlines.Add(hyperlink);
+          if (!Uri.TryCreate(url, UriKind.Absolute, out var uri))
+          {
+            inlines.Add(new Run(url));
+          }
+          else
+          {
+            var hyperlink = new Hyperlink(new Run(url)) { NavigateUri = uri };
+            hyperlink.RequestNavigate += Hyperlink_RequestNavigate;
+            inlines.Add(hyperlink);
+          }
         }
         else if (firstMatch == matches[3])
         {
