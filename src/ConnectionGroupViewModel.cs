@@ -219,6 +219,7 @@ namespace DefinitionLibrary.UI
             OnPropertyChanged(nameof(ResetAuthButtonVisibility));
             OnPropertyChanged(nameof(AuthenticationStatusText));
             OnPropertyChanged(nameof(AddNewLocationEnabled));
+            OnPropertyChanged(nameof(AuthenticationButtonText));
         }
 
         private void ResetAuth()
@@ -231,6 +232,7 @@ namespace DefinitionLibrary.UI
             OnPropertyChanged(nameof(ResetAuthButtonVisibility));
             OnPropertyChanged(nameof(AuthenticationStatusText));
             OnPropertyChanged(nameof(AddNewLocationEnabled));
+            OnPropertyChanged(nameof(AuthenticationButtonText));
         }
 
         private void DiscoverConnections()

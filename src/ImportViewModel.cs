@@ -1853,6 +1853,7 @@ namespace DefinitionLibrary.UI
             OnPropertyChanged(nameof(AuthorMaintainerHeaderText));
             OnPropertyChanged(nameof(TagsHeaderText));
             OnPropertyChanged(nameof(PluginsHeaderText));
+            OnPropertyChanged(nameof(OwnerHeaderText));
         }
 
         /// <summary>

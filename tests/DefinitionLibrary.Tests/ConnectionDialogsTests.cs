@@ -37,6 +37,22 @@ namespace DefinitionLibrary.Tests
         }
 
         [Fact]
+        public void Authenticate_RefreshesTheButtonTextAfterTheSignIn()
+        {
+            var context = Fakes.Context(state: AuthState.NotAuthenticated);
+            var group = new ConnectionGroupViewModel(Fakes.Manager(context.Object).Object, context.Object, null);
+            group.OnAuthenticate += (s, e) => context.Setup(c => c.State).Returns(AuthState.Authenticated);
+            var changes = Fakes.Changes(group);
+            Assert.Equal("Authenticate", group.AuthenticationButtonText);
+
+            group.AuthenticateCommand.Execute(null);
+
+            context.Verify(c => c.ResetAuth());
+            Assert.Contains(nameof(ConnectionGroupViewModel.AuthenticationButtonText), changes);
+            Assert.Equal("Reset", group.AuthenticationButtonText);
+        }
+
+        [Fact]
         public void LocationLabel_IsStoredByTheManager()
         {
             var context = Fakes.Context().Object;

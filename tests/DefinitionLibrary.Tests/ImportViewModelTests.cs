@@ -136,6 +136,11 @@ namespace DefinitionLibrary.Tests
             Assert.Equal(new[] { "Script Tool", "Box Frame", "Boxes" }, Names(vm));
             Assert.Equal("Ver. ▼", vm.VersionsHeaderText);
             Assert.Equal("Name", vm.NameHeaderText);
+
+            var changes = Fakes.Changes(vm);
+            vm.ToggleColumnSortCommand.Execute("Owner");
+            Assert.Contains(nameof(ImportViewModel.OwnerHeaderText), changes);
+            Assert.Equal("Organization ▲", vm.OwnerHeaderText);
         }
 
         void SetUpBoxFrameHistory()
