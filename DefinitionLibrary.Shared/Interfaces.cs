@@ -37,7 +37,15 @@ namespace DefinitionLibrary.Shared
         AuthState State { get; }
         UserInfo UserInfo { get; }
         List<string> AuthLogs { get; }
+        /// <summary>
+        /// Receives each sign-in log line. The line that offers a device code must contain
+        /// "one-time code": only then does the GitHub sign-in window show its copy button.
+        /// </summary>
         Action<string> AuthLogCallback { set; }
+        /// <summary>
+        /// The device code of a sign-in in progress, copied by the GitHub sign-in window after a
+        /// log line containing "one-time code".
+        /// </summary>
         string OneTimeToken { get; }
         bool UsePat { get; set; }
         string PatGroupId { set; }
