@@ -73,10 +73,7 @@ namespace DefinitionLibrary.UI
       if (row == null)
         return;
 
-      var maintainerName = row.Maintainer != null && ViewModel.UserNamesByLogin?.ContainsKey(row.Maintainer) == true
-        ? ViewModel.UserNamesByLogin[row.Maintainer] : row.Maintainer;
-
-      var changeOwner = new ChangeOwner(row.Name, maintainerName,
+      var changeOwner = new ChangeOwner(row.Name, row.MaintainerName,
         ViewModel.OtherCollaboratorsLoginsByName(row.LocationIndex) ?? new Dictionary<string, string>());
       UIHelper.Position(changeOwner, rhinoAppWindowHandle, Left, Top, Width, Height, logger);
 

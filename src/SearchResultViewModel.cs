@@ -52,6 +52,11 @@ namespace DefinitionLibrary.UI
         public string Maintainer => md.Maintainer;
 
         /// <summary>
+        /// The maintainer's display name, or the login when no name is known.
+        /// </summary>
+        public string MaintainerName => maintainerName;
+
+        /// <summary>
         /// "Author" when the maintainer is the same person or unknown, else "Author / Maintainer".
         /// </summary>
         public string AuthorMaintainer => string.IsNullOrEmpty(maintainerName) || maintainerName == authorName ? authorName : authorName + " / " + maintainerName;
