@@ -431,8 +431,8 @@ namespace DefinitionLibrary.UI
             return null;
         }
         /// <summary>
-        /// Changes the maintainer of the selected definition, then patches the local indices so the
-        /// change shows up without reloading.
+        /// Changes the maintainer of the selected definition. If the library accepts it, patches the
+        /// local indices so the change shows up without reloading.
         /// </summary>
         public async Task ChangeMaintainer(int connIndex, string newMaintainerName)
         {
@@ -442,6 +442,8 @@ namespace DefinitionLibrary.UI
             var newMaintainerLogin = OtherCollaboratorsLoginsByName(connIndex)[newMaintainerName];
             var saveSuccessful = await rsm.GetLocationByIndex(selectedSearchResult.LocationIndex).UpdateMaintainer(
                 slug, selectedSearchResult.ContentFormat, newMaintainerLogin);
+            if(!saveSuccessful)
+                return;
             if(saveSuccessful && !RepoMaintainers.Contains(newMaintainerName))
             {
                 // The first entry is a placeholder and stays first. The rest are re-sorted with

@@ -207,6 +207,11 @@ namespace DefinitionLibrary.Tests
             Assert.Equal(new[] { "Al Author", "Bo Builder" }, collaborators.Keys.OrderBy(k => k));
             Assert.Equal("bo", collaborators["Bo Builder"]);
 
+            team.Setup(l => l.UpdateMaintainer("box-frame", ContentFormat.GhFile, "al")).ReturnsAsync(false);
+            await vm.ChangeMaintainer(row.LocationIndex, "Al Author");
+            Assert.Equal(new[] { "(any)", "Bo Builder", "Me Myself" }, vm.RepoMaintainers);
+            Assert.Equal("Al Author / Me Myself", vm.SearchResults.Single(r => r.Name == "Box Frame").AuthorMaintainer);
+
             await vm.ChangeMaintainer(row.LocationIndex, "Bo Builder");
 
             team.Verify(l => l.UpdateMaintainer("box-frame", ContentFormat.GhFile, "bo"));
