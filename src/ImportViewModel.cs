@@ -444,7 +444,7 @@ namespace DefinitionLibrary.UI
                 slug, selectedSearchResult.ContentFormat, newMaintainerLogin);
             if(!saveSuccessful)
                 return;
-            if(saveSuccessful && !RepoMaintainers.Contains(newMaintainerName))
+            if(!RepoMaintainers.Contains(newMaintainerName))
             {
                 // The first entry is a placeholder and stays first. The rest are re-sorted with
                 // the new name added. For example, "(any)", "Bo", "Cy" plus "Al" becomes "", "Al",
