@@ -111,15 +111,10 @@ namespace DefinitionLibrary.UI
         }
 
         /// <summary>
-        /// Fed from the client ID box on every key release; empty text returns early, so clearing
-        /// the box does not clear ClientId here.
+        /// Fed from the client ID box on every key release; clearing the box clears ClientId.
         /// </summary>
         internal void ReviewCanAuthenticateCheck(string clientIdArg)
         {
-            if (string.IsNullOrEmpty(clientIdArg))
-            {
-                return;
-            }
             ClientId = clientIdArg ?? string.Empty;
             OnPropertyChanged("CanAuthenticate");
             OnPropertyChanged("AuthenticationStatusText");

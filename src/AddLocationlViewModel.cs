@@ -39,6 +39,8 @@ namespace DefinitionLibrary.UI
                 if (url != value)
                 {
                     url = value;
+                    // A location checked for the previous address must not be confirmed for this one.
+                    CanConfirm = false;
                     OnPropertyChanged("CheckStatusText");
                     OnPropertyChanged("CanCheck");
                 }
@@ -113,12 +115,14 @@ namespace DefinitionLibrary.UI
             
             // The false argument is passed through to the factory unchanged. A null result is
             // treated as a failed check.
-            newStorageLocation = locationFactoryFn.Invoke(authContext, url, false);
+            // Kept in a local until the end, so an overlapping check cannot swap the object this
+            // one reads after its awaits.
+            var location = locationFactoryFn.Invoke(authContext, url, false);
             string resolutionError = null;
             Tuple<bool,string> spec = null;
-            if (newStorageLocation != null)
+            if (location != null)
             {
-                spec = await newStorageLocation.ResolveUrl();
+                spec = await location.ResolveUrl();
             }
             // Null means no location was created or ResolveUrl returned no result.
             if (spec == null)
@@ -130,17 +134,17 @@ namespace DefinitionLibrary.UI
             {
                 urlResolved = spec.Item1;
                 resolutionError = spec.Item2;
-                var canonicalUrl = newStorageLocation.LocationId;
+                var canonicalUrl = location.LocationId;
 
                 if (urlResolved && !string.IsNullOrEmpty(canonicalUrl))
                 {
                     // Access level is fetched only if resolution did not already set it.
-                    if (newStorageLocation.StorageAccessType == StorageAccessType.Unspecified)
+                    if (location.StorageAccessType == StorageAccessType.Unspecified)
                     {
-                        await newStorageLocation.GetConnectionInfoForCurrentUser();
+                        await location.GetConnectionInfoForCurrentUser();
                     }
 
-                    if (newStorageLocation.StorageAccessType != StorageAccessType.Unspecified && newStorageLocation.StorageAccessType != StorageAccessType.NoAccess)
+                    if (location.StorageAccessType != StorageAccessType.Unspecified && location.StorageAccessType != StorageAccessType.NoAccess)
                     {
                         // If the address resolved to a different canonical form, that form is
                         // reported so the user can see what will be added.
@@ -164,18 +168,19 @@ namespace DefinitionLibrary.UI
                     canConfirm = false;
                 }
             }
+            newStorageLocation = location;
             OnPropertyChanged("CanConfirm");
             OnPropertyChanged("CheckStatusText");
             OnPropertyChanged("ConfirmText");
         }
 
         /// <summary>
-        /// Each key release clears the previous result, but CanConfirm keeps its value from the
-        /// last check.
+        /// Each key release clears the previous result; an edited address also needs a new check
+        /// before it can be confirmed.
         /// </summary>
         internal void ReviewCanCheck(string currentUrl)
         {
-            url = currentUrl;
+            Url = currentUrl;
             checkStatusText = "";
             OnPropertyChanged("CanCheck");
             OnPropertyChanged("CheckStatusText");

@@ -56,9 +56,8 @@ namespace DefinitionLibrary.UI
                 if(value != currentNewMaintainer)
                 {
                     currentNewMaintainer = value;
-                    // Throws if value is null, since Dictionary keys cannot be null; selection
-                    // changes to null land here.
-                    if(originalOtherCollaborators.ContainsKey(currentNewMaintainer))
+                    // A cleared selection (null) is no collaborator; Dictionary keys cannot be null.
+                    if(currentNewMaintainer != null && originalOtherCollaborators.ContainsKey(currentNewMaintainer))
                     {
                         // Set only on a match and kept after a later mismatch, so read it only
                         // when NewMaintainerEnabled is true.

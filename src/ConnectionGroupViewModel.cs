@@ -131,9 +131,10 @@ namespace DefinitionLibrary.UI
 
         public Visibility AuthenticateButtonVisibility => (showClientId && !isCollapsed && authContext.State != AuthState.Authenticated) ? Visibility.Visible : Visibility.Collapsed;
         /// <summary>
-        /// Reset shows whenever authenticate is hidden, but only for groups that show a client ID.
+        /// Reset shows whenever authenticate is hidden in an expanded group, but only for groups
+        /// that show a client ID.
         /// </summary>
-        public Visibility ResetAuthButtonVisibility => (AuthenticateButtonVisibility != Visibility.Visible && showClientId) ? Visibility.Visible : Visibility.Collapsed;
+        public Visibility ResetAuthButtonVisibility => (AuthenticateButtonVisibility != Visibility.Visible && showClientId && !isCollapsed) ? Visibility.Visible : Visibility.Collapsed;
 
         public Visibility DiscoverVisibility => (authContext.HasDiscoverableLocations && !isCollapsed) ? Visibility.Visible : Visibility.Collapsed;
 

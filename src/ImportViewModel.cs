@@ -192,7 +192,7 @@ namespace DefinitionLibrary.UI
         public string CurrentSortColumn { get { return _currentSortColumn; } }
         public bool IsSortAscending { get { return _isSortAscending; } }
 
-        public Dictionary<string, string> UserNamesByLogin;
+        public Dictionary<string, string> UserNamesByLogin = new Dictionary<string, string>();
         /// <summary>
         /// Lookup dictionaries that key on text hold positions in this list. Names, tags and
         /// location ids are stored lower-cased. Plugin, author, maintainer and host keys keep their
@@ -1347,8 +1347,10 @@ namespace DefinitionLibrary.UI
             var vms = new List<SearchResultViewModel>();
             foreach(var mdIndex in mdIndices)
             {
-                // Every surviving position must have a location index, otherwise these lookups
-                // throw.
+                // An entry loaded without a location (a negative location index) cannot be shown
+                // or imported, so it is left out.
+                if(!locationIndexByMdIndex.ContainsKey(mdIndex))
+                    continue;
                 var conn = rsm.GetLocationByIndex(locationIndexByMdIndex[mdIndex]);
                 var authorName = string.IsNullOrEmpty(mds[mdIndex].Author) || !UserNamesByLogin.ContainsKey(mds[mdIndex].Author)
                     ? mds[mdIndex].Author : UserNamesByLogin[mds[mdIndex].Author];
@@ -1449,22 +1451,24 @@ namespace DefinitionLibrary.UI
             ViewInBrowserEnabled = false;
 
             var location = rsm.GetLocationByIndex(selectedSearchResult.LocationIndex);
+            // The token and the row are taken now, so a newer selection cancels this run and does
+            // not change what it fetches.
+            var ct = this.dataRetrievalTokenSource.Token;
+            var selected = selectedSearchResult;
             Task.Run(async () =>
                 {
                     try
                     {
-                        // The token is read from the field when the task starts. If a newer
-                        // selection has already replaced and cancelled it, this run stops here.
-                        var ct = this.dataRetrievalTokenSource.Token;
                         if(ct.IsCancellationRequested)
                             return;
                         
-                        var history = location.GetMetaDataHistory(selectedSearchResult.Slug, selectedSearchResult.ContentFormat);
-                        var retrievedSummary = location.GetDescriptionMarkdown(selectedSearchResult.Slug);
+                        var history = location.GetMetaDataHistory(selected.Slug, selected.ContentFormat);
+                        var retrievedSummary = location.GetDescriptionMarkdown(selected.Slug);
 
                         // History and description are requested together and awaited as a pair, so
                         // a failure in either reaches this task.
                         await Task.WhenAll(history, retrievedSummary);
+                        ct.ThrowIfCancellationRequested();
 
                         var data = history.Result;
                         var updateLogOnUi = new Action<List<MetaData>>((mds) =>
@@ -1473,12 +1477,12 @@ namespace DefinitionLibrary.UI
                             // example, two records for version 3 dated a day apart leave only the
                             // older one.
                             var dataByVersion = mds?.GroupBy(m => m.Version)?.Select(g => g.OrderBy(m => m.DateTimeUtc)?.First())?.ToList();
-                            ResultItemHistory = dataByVersion?.Select(md => new ResultItemHistoryViewModel(md, selectedSearchResult.LocationIndex, Tags, realCultureInfo))?.ToList();
+                            ResultItemHistory = dataByVersion?.Select(md => new ResultItemHistoryViewModel(md, selected.LocationIndex, Tags, realCultureInfo))?.ToList();
                             // The last entry after grouping becomes the default version, which is
                             // what the import buttons act on.
                             ResultItemHistorySelection = ResultItemHistory?.Last();
                             DescriptionMarkdown = string.IsNullOrEmpty(retrievedSummary.Result) ? "" : retrievedSummary.Result;
-                            var viewUrl = location.GetDescriptionViewInBrowserUrl(selectedSearchResult.Slug);
+                            var viewUrl = location.GetDescriptionViewInBrowserUrl(selected.Slug);
                             // View in browser is enabled only when there is description text and
                             // the location gives a URL for it.
                             var canViewInBrowser = !string.IsNullOrEmpty(this.descriptionMarkdown) && !string.IsNullOrEmpty(viewUrl);
@@ -1521,9 +1525,7 @@ namespace DefinitionLibrary.UI
             // The final true argument differs from the cluster and snippet imports, which pass
             // false.
             var downloadResult = await cc.DownloadHierarchy(selectedSearchResult.LocationIndex, resultItemHistorySelection.SNV, true);
-            if(downloadResult == null)
-                return;
-            if(downloadResult.Success && !string.IsNullOrEmpty(downloadResult.FilePath))
+            if(downloadResult != null && downloadResult.Success && !string.IsNullOrEmpty(downloadResult.FilePath))
             {
                 openIfNeededAndSwitchToFn(downloadResult.FilePath);
                 isDownloadingDocument = false;
@@ -1557,9 +1559,7 @@ namespace DefinitionLibrary.UI
             OnPropertyChanged(nameof(ImportAsSnippetEnabled));
             OnPropertyChanged(nameof(ImportAsScriptEnabled));
             var downloadResult = await cc.DownloadHierarchy(selectedSearchResult.LocationIndex, resultItemHistorySelection.SNV, false);
-            if(downloadResult == null)
-                return;
-            if(downloadResult.Success && downloadResult.Hierarchy != null)
+            if(downloadResult != null && downloadResult.Success && downloadResult.Hierarchy != null)
             {
                 var instanceId = addClusterToActiveCanvasFn(downloadResult.Hierarchy.RootDocumentNode, 
                     resultItemHistorySelection.SNV.Name, resultItemHistorySelection.NickName, descriptionMarkdown, logger);
@@ -1588,6 +1588,10 @@ namespace DefinitionLibrary.UI
                 OnPropertyChanged(nameof(ImportClusterProgressVisibility));
                 OnPropertyChanged(nameof(CloseEnabled));
             }
+            OnPropertyChanged(nameof(DownloadAndOpenEnabled));
+            OnPropertyChanged(nameof(ImportAsHopsEnabled));
+            OnPropertyChanged(nameof(ImportAsSnippetEnabled));
+            OnPropertyChanged(nameof(ImportAsScriptEnabled));
         }
         async void ImportAsHops()
         {
@@ -1603,9 +1607,7 @@ namespace DefinitionLibrary.UI
             OnPropertyChanged(nameof(ImportAsSnippetEnabled));
             OnPropertyChanged(nameof(ImportAsScriptEnabled));
             var downloadResult = await cc.DownloadHierarchy(selectedSearchResult.LocationIndex, this.resultItemHistorySelection.SNV, true);
-            if(downloadResult == null)
-                return;
-            if(downloadResult.Success && downloadResult.Hierarchy != null)
+            if(downloadResult != null && downloadResult.Success && downloadResult.Hierarchy != null)
             {
                 // Hops is inserted from the downloaded file path, not from the hierarchy. The
                 // hierarchy is still needed for the revision data in the event.
@@ -1651,9 +1653,7 @@ namespace DefinitionLibrary.UI
             OnPropertyChanged(nameof(ImportAsClusterEnabled));
             OnPropertyChanged(nameof(ImportAsScriptEnabled));
             var downloadHierarchyResult = await cc.DownloadHierarchy(selectedSearchResult.LocationIndex, this.resultItemHistorySelection.SNV, false);
-            if(downloadHierarchyResult == null)
-                return;
-            if(downloadHierarchyResult.Success && downloadHierarchyResult.Hierarchy != null)
+            if(downloadHierarchyResult != null && downloadHierarchyResult.Success && downloadHierarchyResult.Hierarchy != null)
             {
                 // No colour is chosen here. The canvas callback receives null.
                 string colourString = null;
@@ -1712,7 +1712,7 @@ namespace DefinitionLibrary.UI
                 RelativePath = Helper.RelPath_Content(this.selectedSearchResult.ContentFormat, this.selectedSearchResult.Slug, 0)
             };
             var revisionString = revision.ToEncodedJsonString();
-            if(downloadSourceCodeResult.Success && !string.IsNullOrEmpty(downloadSourceCodeResult.SourceCode))
+            if(downloadSourceCodeResult != null && downloadSourceCodeResult.Success && !string.IsNullOrEmpty(downloadSourceCodeResult.SourceCode))
             {
                 var instanceId = addScriptToActiveCanvasFn(language, downloadSourceCodeResult.SourceCode, resultItemHistorySelection.NickName, descriptionMarkdown, revisionString, logger);
                 if(instanceId != null)

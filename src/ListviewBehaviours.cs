@@ -16,7 +16,7 @@ namespace DefinitionLibrary.UI
 
         public static readonly DependencyProperty HasSelectionProperty =
             DependencyProperty.RegisterAttached("HasSelection", typeof(bool), typeof(ListViewBehaviours),
-                                                 new FrameworkPropertyMetadata(false));
+                                                 new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
 
         public static IList GetSelectedItems(DependencyObject obj)
         {
@@ -70,7 +70,8 @@ namespace DefinitionLibrary.UI
                     }
                 }
 
-                // Pushed to the view model one way, which drives whether OK is enabled.
+                // Pushed to the view model (the property binds two-way by default), which drives
+                // whether OK is enabled.
                 SetHasSelection(listView, listView.SelectedItems.Count > 0);
             }
         }

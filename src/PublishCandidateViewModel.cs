@@ -138,16 +138,20 @@ namespace DefinitionLibrary.UI
 
         /// <summary>
         /// Merges a just-published slug and its tags into the cached library data so sibling rows
-        /// see the name as taken. Nothing is merged when the slug is empty or the tag list is null
-        /// or empty, so a publish without tags does not reserve its slug here.
+        /// see the name as taken. Nothing is merged when the slug is empty; the tags are merged
+        /// only when there are any.
         /// </summary>
         public void UpsertRepoInfo(string justPublishedNewSlug, IEnumerable<string> justPublishedTags)
         {
             if (string.IsNullOrEmpty(justPublishedNewSlug)) return;
-            if (justPublishedTags == null) return;
-            if (!justPublishedTags.Any()) return;
 
-            if (!librarySlugs.Contains(justPublishedNewSlug)) librarySlugs.Add(justPublishedNewSlug);
+            if (librarySlugs != null && !librarySlugs.Contains(justPublishedNewSlug)) librarySlugs.Add(justPublishedNewSlug);
+            if (justPublishedTags == null || !justPublishedTags.Any())
+            {
+                CheckName();
+                return;
+            }
+
             if (RepoTags == null)
             {
                 RepoTags = new ObservableCollection<string>(justPublishedTags.OrderBy(t => t));
@@ -155,7 +159,7 @@ namespace DefinitionLibrary.UI
             else
             {
                 // Merges through a set so repeated tags collapse, then rebuilds a sorted
-                // collection. Assigning RepoTags also resets the original library tag set.
+                // collection. Assigning RepoTags also adds to the original library tag set.
                 var tempRepoTags = new HashSet<string>(RepoTags);
                 foreach (var t in justPublishedTags)
                 {
@@ -306,7 +310,7 @@ namespace DefinitionLibrary.UI
         private List<string> GetDependentFilePaths()
         {
             return Cand.Downstream?.Where(c => c?.Nodes != null && c.Nodes.Any() && c.PublishType != PublishType.Ignore && c.PublishProgress != PublishProgress.Done)
-                .SelectMany(c => c.Nodes.SelectMany(n => n.ParentContainers.Where(pc => pc.IsExternalised)).Select(pc => pc.FilePath))
+                .SelectMany(c => c.Nodes.SelectMany(n => n.ParentContainers?.Where(pc => pc.IsExternalised) ?? Enumerable.Empty<IContainerNode>()).Select(pc => pc.FilePath))
                 .Where(f => !string.IsNullOrEmpty(f))
                 .Distinct().ToList();
         }
@@ -401,7 +405,7 @@ namespace DefinitionLibrary.UI
                     originalLibraryTags = new HashSet<string>(RepoTags?.Skip(1));
                 }
 
-                var commonNavigations = Cand?.Nodes?.SelectMany(n => n?.ParentContainers)?.RemoveMultipleInstancesInSameDocuments();
+                var commonNavigations = Cand?.Nodes?.SelectMany(n => n?.ParentContainers ?? Enumerable.Empty<IContainerNode>())?.RemoveMultipleInstancesInSameDocuments();
                 // Navigation is keyed by the original index as a string. The location buttons and
                 // counts use the same key.
                 cp?.RegisterComponentNavigations(originalIndex.ToString(), commonNavigations?.ToArray());
@@ -461,11 +465,10 @@ namespace DefinitionLibrary.UI
                     if (namesList[i].StartsWith("[Edit: "))
                     {
                         namesList[i] = namesList[i].Substring("[Edit: ".Length);
-                    }
-
-                    if (namesList[i].EndsWith("]"))
-                    {
-                        namesList[i] = namesList[i].Substring(0, namesList[i].Length - "]".Length);
+                        if (namesList[i].EndsWith("]"))
+                        {
+                            namesList[i] = namesList[i].Substring(0, namesList[i].Length - "]".Length);
+                        }
                     }
                 }
 
@@ -613,15 +616,15 @@ namespace DefinitionLibrary.UI
                 return repoTags;
             }
 
-            // Every new collection replaces the original tag set with all items except the first.
-            // The first entry is assumed not to be a real library tag. An empty value gives an
-            // empty set, and a null value throws.
+            // Every new collection adds all its items except the first to the original tag set,
+            // which keeps the library tags the user has taken out of the suggestions. The first
+            // entry is assumed not to be a real library tag. A null value throws.
             set
             {
                 if (value != repoTags)
                 {
                     repoTags = value;
-                    originalLibraryTags = new HashSet<string>(value.Skip(1));
+                    originalLibraryTags = new HashSet<string>(value.Skip(1).Concat(originalLibraryTags ?? Enumerable.Empty<string>()));
                     OnPropertyChanged(nameof(RepoTags));
                 }
             }
@@ -822,9 +825,9 @@ namespace DefinitionLibrary.UI
             if (Cand.PublishType == PublishType.Update || Cand.PublishType == PublishType.New)
             {
                 var slug = Cand.NewMetaData.Name.ToSlug();
-                // This requires the library slugs to have been set. Before SetRepoInfo supplies
-                // them the field is null and this line throws.
-                this.uniqueName = !librarySlugs.Contains(slug);
+                // Before SetRepoInfo supplies the library slugs none counts as taken; publishing
+                // stays disabled until then, since the repo data is not yet retrieved.
+                this.uniqueName = librarySlugs?.Contains(slug) != true;
             }
             else if (Cand.PublishType == PublishType.Fork)
             {
@@ -944,8 +947,7 @@ namespace DefinitionLibrary.UI
             if (originalLibraryTags.Contains(tag))
             {
                 repoTags.Add(tag);
-                // The list is re-sorted after the add and reassigned, which also rebuilds the
-                // original tag set from the new list.
+                // The list is re-sorted after the add and reassigned.
                 RepoTags = new ObservableCollection<string>(repoTags.OrderBy(x => x));
             }
         }

@@ -489,9 +489,10 @@ namespace DefinitionLibrary.UI
                                 uniqueTags.Add(t);
                             }
                         }
-                        // This line runs even when md is null, and that throw is caught below,
-                        // which stops the rows from receiving the sets.
-                        allSlugs.Add(md.Slug);
+                        if (md != null)
+                        {
+                            allSlugs.Add(md.Slug);
+                        }
                     }
                 }
 

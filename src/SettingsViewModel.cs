@@ -205,6 +205,10 @@ namespace DefinitionLibrary.UI
                                 TrackingIdExplanation = "Valid ID";
                                 alteredTracking = true;
                             }
+                            else
+                            {
+                                TrackingIdExplanation = "Invalid ID";
+                            }
                         }
 
                     }
@@ -223,8 +227,8 @@ namespace DefinitionLibrary.UI
                         TrackingIdExplanation = "Invalid ID";
                         // An unrecognised ID is shown to the user but never copied into settings,
                         // so a typo being typed does not reach the settings file. An
-                        // instrumentation-key string whose GUID does not parse skips the settings
-                        // write without any message, because no branch above sets one.
+                        // instrumentation-key string whose GUID does not parse is not written
+                        // either.
                         return; // skip file i/o
                     }
                 }
@@ -537,9 +541,9 @@ namespace DefinitionLibrary.UI
 
             // The pasted box is cleared after both success and failure. Setting the field directly
             // and raising PropertyChanged for the property still updates the binding.
-            // EnableIncorporateShareableCode is not re-notified here.
             pastedShareableCode = "";
             OnPropertyChanged(nameof(PastedShareableCode));
+            OnPropertyChanged(nameof(EnableIncorporateShareableCode));
         }
 
         internal void SetAsAltered()

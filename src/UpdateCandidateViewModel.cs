@@ -38,10 +38,10 @@ namespace DefinitionLibrary.UI
         }
 
         /// <summary>
-        /// This is 0 until MetaDataHistory is loaded or when it is null, so version comparisons
-        /// against it treat an unloaded history as "nothing newer".
+        /// This is 0 until MetaDataHistory is loaded, or when it is null or empty, so version
+        /// comparisons against it treat an unloaded history as "nothing newer".
         /// </summary>
-        int highestVersion => MetaDataHistory?.Max(h => h.Version) ?? 0;
+        int highestVersion => MetaDataHistory?.Select(h => h.Version).DefaultIfEmpty().Max() ?? 0;
         private bool displayUpdatesAvailable = true;
 
         public UpdateCandidateViewModel(ICanvasContext cc, ICanvasPositioner cp, int index, Func<UpdateCandidateViewModel, Task> updateViewModelCallback, Action navigationCallback, IRemoteStorageLocation location)
@@ -206,7 +206,9 @@ namespace DefinitionLibrary.UI
                 {
                     // When there is no modification, picking the current version would change
                     // nothing, so its entry is disabled.
-                    metaDataHistory.FirstOrDefault(mdhi => mdhi.Version == (revisions?.FirstOrDefault()?.Version ?? 0)).IsEnabled = false; // NOTE: i.e. you cannot go 'rollback' to the version you started with
+                    // A history without the current version has no entry to disable.
+                    var currentEntry = metaDataHistory.FirstOrDefault(mdhi => mdhi.Version == (revisions?.FirstOrDefault()?.Version ?? 0));
+                    if (currentEntry != null) currentEntry.IsEnabled = false; // NOTE: i.e. you cannot go 'rollback' to the version you started with
                     SelectedMetaData = metaDataHistory.Count == 1 ? null : currVersion == highestVersion ? null : metaDataHistory.FirstOrDefault(mdhi => mdhi.Version == currVersion + 1);
                 }
 
@@ -317,7 +319,7 @@ namespace DefinitionLibrary.UI
             if (Cand.ContainerNodes.Any(cn => cn.DocumentNode.IsModified))
                 questions.AddRange(new string[] { "Proceeding with this action might cause un-published and/or un-saved changes. Consider publishing before proceeding.", "" });
 
-            var possibleModifiedContainerNodes = Cand.Downstream.Select(d => d.ContainerNodes?.FirstOrDefault())?.Where(cn => cn?.DocumentNode?.IsModified ?? false);
+            var possibleModifiedContainerNodes = Cand.Downstream?.Select(d => d.ContainerNodes?.FirstOrDefault())?.Where(cn => cn?.DocumentNode?.IsModified ?? false);
             var containerNodes = possibleModifiedContainerNodes?.ToList();
             if (containerNodes != null && containerNodes.Any())
             {

@@ -108,6 +108,9 @@ namespace DefinitionLibrary.Tests
             vm.OnConfirm += l => confirmed = l;
             vm.ConfirmCommand.Execute(null);
             Assert.Same(location.Object, confirmed);
+
+            vm.ReviewCanCheck("https://github.com/o/other");
+            Assert.False(vm.CanConfirm);
         }
 
         [Fact]

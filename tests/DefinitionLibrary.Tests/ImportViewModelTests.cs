@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using DefinitionLibrary.Shared;
 using DefinitionLibrary.UI;
@@ -88,6 +89,19 @@ namespace DefinitionLibrary.Tests
         }
 
         [Fact]
+        public void Load_WithoutUserNamesLeavesOutEntriesThatHaveNoLocation()
+        {
+            rsm.Setup(r => r.GetAllLatestAuthoringInfo()).ReturnsAsync((Dictionary<int, List<PRAuthorDateSummary>>)null);
+            rsm.Setup(r => r.GetAllCurrentCollaboratorsInfo()).ReturnsAsync((Dictionary<int, List<UserInfo>>)null);
+            library.Add(Tuple.Create(Md("Orphan", "orphan", 1, ContentFormat.GhFile, "me"), -1));
+
+            var vm = Loaded();
+
+            Assert.Equal(new[] { "Box Frame", "Boxes", "Script Tool" }, Names(vm));
+            Assert.Equal("me", vm.SearchResults[0].AuthorMaintainer);
+        }
+
+        [Fact]
         public void Load_StopsWhenAConnectionWithoutTokenIsNotAuthenticated()
         {
             context.Setup(c => c.State).Returns(AuthState.NotAuthenticated);
@@ -171,6 +185,26 @@ namespace DefinitionLibrary.Tests
         }
 
         [Fact]
+        public void SelectingARow_DropsTheHistoryOfTheRowSelectedBefore()
+        {
+            SetUpBoxFrameHistory();
+            var earlierHistory = new TaskCompletionSource<List<MetaData>>();
+            var requested = new ManualResetEventSlim();
+            other.Setup(l => l.GetMetaDataHistory("boxes", ContentFormat.GhFile)).Returns(() => { requested.Set(); return earlierHistory.Task; });
+            other.Setup(l => l.GetDescriptionMarkdown("boxes")).ReturnsAsync("# Boxes");
+            var vm = Loaded();
+
+            vm.SelectedSearchResult = vm.SearchResults.Single(r => r.Name == "Boxes");
+            Assert.True(requested.Wait(5000));
+            Select(vm, "Box Frame");
+            earlierHistory.SetResult(new List<MetaData> { new MetaData { Name = "Boxes", Slug = "boxes", Version = 1 } });
+            Thread.Sleep(200);
+
+            Assert.Equal(new[] { 1, 2 }, vm.ResultItemHistory.Select(h => h.Version));
+            Assert.Equal("# Box frame", vm.DescriptionMarkdown);
+        }
+
+        [Fact]
         public void ImportAsCluster_PlacesTheDownloadAndRaisesClusterImported()
         {
             SetUpBoxFrameHistory();
@@ -194,6 +228,25 @@ namespace DefinitionLibrary.Tests
             Assert.Equal(typeof(IClusterContainerNode), imported.ContainerNodeType);
             Assert.Contains(instanceId, vm.ImportedGuids);
             Assert.Equal("Successfully imported Box Frame v2", vm.NoteAtBottom);
+        }
+
+        [Fact]
+        public void Imports_ClearTheirProgressWhenTheDownloadGivesNoResult()
+        {
+            team.Setup(l => l.GetMetaDataHistory("box-frame", ContentFormat.GhFile)).ReturnsAsync(new List<MetaData>
+            {
+                new MetaData { Name = "Box Frame", Slug = "box-frame", Version = 2, Clusterable = true, Hopable = true },
+            });
+            cc.Setup(c => c.DownloadHierarchy(0, It.IsAny<SlugNameVersion>(), It.IsAny<bool>())).ReturnsAsync((DownloadHierarchyResult)null);
+            var vm = Loaded();
+            Select(vm, "Box Frame");
+
+            foreach (var import in new[] { vm.ImportAsClusterCommand, vm.ImportAsHopsCommand, vm.ImportAsSnippetCommand, vm.DownloadAndOpenCommand })
+            {
+                import.Execute(null);
+                Assert.True(vm.CloseEnabled);
+                Assert.True(vm.ImportAsClusterEnabled && vm.ImportAsHopsEnabled && vm.ImportAsSnippetEnabled && vm.DownloadAndOpenEnabled);
+            }
         }
 
         [Fact]
@@ -255,6 +308,9 @@ namespace DefinitionLibrary.Tests
             Assert.Equal(new[] { "Bo Builder", "Cy Coder" }, vm.RepoNewMaintainers);
 
             vm.CurrentNewMaintainer = "Nobody";
+            Assert.False(vm.NewMaintainerEnabled);
+            vm.CurrentNewMaintainer = "Bo Builder";
+            vm.CurrentNewMaintainer = null;
             Assert.False(vm.NewMaintainerEnabled);
 
             vm.CurrentNewMaintainer = "Cy Coder";

@@ -188,5 +188,19 @@ namespace DefinitionLibrary.Tests
             Assert.Equal("", vm.ChangeButtonExplanation);
             Assert.False(vm.ActionEnabled);
         }
+
+        [Fact]
+        public void Load_TakesAHistoryWithoutTheCurrentVersionOrWithoutEntries()
+        {
+            var vm = Loaded(Candidate("https://github.com/o/lib", 5));
+            Assert.False(vm.UpdatesAvailable);
+            Assert.Null(vm.SelectedMetaData);
+
+            location.Setup(l => l.GetMetaDataHistory("box", ContentFormat.GhFile)).ReturnsAsync(new List<MetaData> { null });
+            vm = Loaded(Candidate("https://github.com/o/lib", 2));
+            Assert.Empty(vm.MetaDataHistory);
+            Assert.False(vm.UpdatesAvailable);
+            Assert.Null(vm.SelectedMetaData);
+        }
     }
 }
