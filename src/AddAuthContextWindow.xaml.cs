@@ -38,7 +38,7 @@ namespace DefinitionLibrary.UI
             var authContextTypeName = e.authContext.GetType().Name;
             if (authContextTypeName.Contains("GitHub"))
             {
-                window = new Authenticate2(e.authContext, e.locations, e.label);
+                window = new AuthenticateGitHub(e.authContext, e.locations, e.label);
             }
             else if (authContextTypeName.Contains("Graph"))
             {

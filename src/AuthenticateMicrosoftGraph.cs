@@ -32,10 +32,10 @@ namespace DefinitionLibrary.UI
 			//always set this last or no bindings will work
 			this.DataContext = viewModel;
 
-			this.Loaded += Connections_Loaded;
+			this.Loaded += AuthenticateMicrosoftGraph_Loaded;
 		}
 
-		private void Connections_Loaded(object sender, RoutedEventArgs e)
+		private void AuthenticateMicrosoftGraph_Loaded(object sender, RoutedEventArgs e)
 		{
 			AuthenticateMicrosoftGraphViewModel viewModel = this.DataContext as AuthenticateMicrosoftGraphViewModel;
 			if (viewModel != null)

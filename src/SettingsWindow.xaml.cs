@@ -104,7 +104,7 @@ namespace DefinitionLibrary.UI
       // ShowDialog then throws.
       var name = e.authContext.GetType().Name;
       if (name.Contains("GitHub"))
-        window = new Authenticate2(e.authContext, e.locations, e.label);
+        window = new AuthenticateGitHub(e.authContext, e.locations, e.label);
       else if (name.Contains("Graph"))
         window = new AuthenticateMicrosoftGraph(e.authContext, e.locations, e.label);
 
@@ -112,7 +112,7 @@ namespace DefinitionLibrary.UI
       window.ShowDialog();
 
       // A sign-in that saved new details changes what the settings hold.
-      if ((window as Authenticate2)?.NeedsSaving == true || (window as AuthenticateMicrosoftGraph)?.NeedsSaving == true)
+      if ((window as AuthenticateGitHub)?.NeedsSaving == true || (window as AuthenticateMicrosoftGraph)?.NeedsSaving == true)
         viewModel.SetAsAltered();
     }
 

@@ -6,11 +6,11 @@ using System.Windows;
 namespace DefinitionLibrary.UI
 {
 	/// <summary>
-	/// Interaction logic for Authenticate2.xaml
+	/// Interaction logic for AuthenticateGitHub.xaml
 	/// </summary>
-	public partial class Authenticate2 : Window
+	public partial class AuthenticateGitHub : Window
 	{
-		private AuthenticateViewModel2 viewModel;
+		private AuthenticateGitHubViewModel viewModel;
 		public IFileLogger Logger { get; }
 		/// <summary>
 		/// Reflects whether sign-in produced details the caller should persist; read it after the
@@ -18,7 +18,7 @@ namespace DefinitionLibrary.UI
 		/// </summary>
 		public bool NeedsSaving { get { return viewModel.NeedsSaving; } }
 
-		public Authenticate2(IAuthenticationContext authContext, List<IRemoteStorageLocation> locations, string label)
+		public AuthenticateGitHub(IAuthenticationContext authContext, List<IRemoteStorageLocation> locations, string label)
 		{
 			InitializeComponent();
 
@@ -27,17 +27,17 @@ namespace DefinitionLibrary.UI
 
 			// The view model sets the context's log callback in its constructor, so a later window
 			// on the same context takes the callback over.
-			viewModel = new AuthenticateViewModel2(authContext, locations, label);
+			viewModel = new AuthenticateGitHubViewModel(authContext, locations, label);
 
 			//always set this last or no bindings will work
 			this.DataContext = viewModel;
 
-			this.Loaded += Connections_Loaded;
+			this.Loaded += AuthenticateGitHub_Loaded;
 		}
 
-		private void Connections_Loaded(object sender, RoutedEventArgs e)
+		private void AuthenticateGitHub_Loaded(object sender, RoutedEventArgs e)
 		{
-			AuthenticateViewModel2 viewModel = this.DataContext as AuthenticateViewModel2;
+			AuthenticateGitHubViewModel viewModel = this.DataContext as AuthenticateGitHubViewModel;
 			if (viewModel != null)
 			{
 				// Close is wired before Load starts, because Load may close the window itself once

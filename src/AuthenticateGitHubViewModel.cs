@@ -9,7 +9,7 @@ namespace DefinitionLibrary.UI
     /// <summary>
     /// GitHub sign-in view model; it watches the log for a one-time code and offers to copy it.
     /// </summary>
-    public class AuthenticateViewModel2 : AuthenticateViewModelBase
+    public class AuthenticateGitHubViewModel : AuthenticateViewModelBase
     {
         public ICommand CopyCodeToClipboardCommand { get; }
 
@@ -30,7 +30,7 @@ namespace DefinitionLibrary.UI
 
         private readonly IAuthenticationContext gitHubContext;
 
-        public AuthenticateViewModel2(IAuthenticationContext authContext, System.Collections.Generic.List<IRemoteStorageLocation> locations, string label)
+        public AuthenticateGitHubViewModel(IAuthenticationContext authContext, System.Collections.Generic.List<IRemoteStorageLocation> locations, string label)
         : base(authContext, locations, label)
         {
             gitHubContext = authContext;
@@ -54,18 +54,18 @@ namespace DefinitionLibrary.UI
                 });
         }
 
-        private Visibility clipboardButtonVisiblility = Visibility.Collapsed;
+        private Visibility clipboardButtonVisibility = Visibility.Collapsed;
         public Visibility ClipboardButtonVisibility
         {
             get
             {
-                return clipboardButtonVisiblility;
+                return clipboardButtonVisibility;
             }
             set
             {
-                if(clipboardButtonVisiblility != value)
+                if(clipboardButtonVisibility != value)
                 {
-                    clipboardButtonVisiblility = value;
+                    clipboardButtonVisibility = value;
                     OnPropertyChanged("ClipboardButtonVisibility");
                 }
             }
