@@ -17,7 +17,7 @@ namespace DefinitionLibrary.UI
         public AddLocationWindow(IAuthenticationContext authContext, Func<IAuthenticationContext, string, bool, IRemoteStorageLocation> locationFactoryFn, string uriDescriptor, string uriToolTip, IFileLogger logger)
         {
             InitializeComponent();
-            var viewModel = new AddLocationlViewModel(authContext, locationFactoryFn, uriDescriptor, uriToolTip, logger);
+            var viewModel = new AddLocationViewModel(authContext, locationFactoryFn, uriDescriptor, uriToolTip, logger);
             viewModel.OnConfirm += OnConfirm;
             viewModel.OnCancel += OnCancel;
             DataContext = viewModel;
@@ -43,7 +43,7 @@ namespace DefinitionLibrary.UI
         private void Url_KeyUp(object sender, KeyEventArgs e)
         {
             TextBox textBox = (TextBox)sender;
-            if (DataContext is AddLocationlViewModel viewModel)
+            if (DataContext is AddLocationViewModel viewModel)
             {
                 string newUrl = textBox.Text;
                 viewModel.ReviewCanCheck(newUrl);

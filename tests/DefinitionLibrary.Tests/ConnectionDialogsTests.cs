@@ -83,11 +83,11 @@ namespace DefinitionLibrary.Tests
         }
     }
 
-    public class AddLocationlViewModelTests
+    public class AddLocationViewModelTests
     {
-        static AddLocationlViewModel Checked(IRemoteStorageLocation created, string url = "https://github.com/o/r")
+        static AddLocationViewModel Checked(IRemoteStorageLocation created, string url = "https://github.com/o/r")
         {
-            var vm = new AddLocationlViewModel(Fakes.Context().Object, (c, u, discovered) => u == url && !discovered ? created : null, "URL", null, null);
+            var vm = new AddLocationViewModel(Fakes.Context().Object, (c, u, discovered) => u == url && !discovered ? created : null, "URL", null, null);
             vm.ReviewCanCheck(url);
             Assert.True(vm.CanCheck);
             vm.CheckCommand.Execute(null);

@@ -12,7 +12,7 @@ namespace DefinitionLibrary.UI
     /// View model for the add-location dialog; the location is created and checked on Check, and
     /// Confirm passes on that checked object.
     /// </summary>
-    public class AddLocationlViewModel : BaseViewModel
+    public class AddLocationViewModel : BaseViewModel
     {
         string url;
         string checkStatusText = "";
@@ -75,8 +75,8 @@ namespace DefinitionLibrary.UI
 
         public ICommand CancelCommand { get; }
 
-        public AddLocationlViewModel() { }
-        public AddLocationlViewModel(IAuthenticationContext authContext, Func<IAuthenticationContext,string, bool, IRemoteStorageLocation> locationFactoryFn, string uriDescriptor, string uriToolTip, IFileLogger logger)
+        public AddLocationViewModel() { }
+        public AddLocationViewModel(IAuthenticationContext authContext, Func<IAuthenticationContext,string, bool, IRemoteStorageLocation> locationFactoryFn, string uriDescriptor, string uriToolTip, IFileLogger logger)
         {
             this.authContext = authContext;
             this.logger = logger;
