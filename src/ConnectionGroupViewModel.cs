@@ -6,9 +6,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
-using TLM = DefinitionLibrary.Shared.IRemoteStorageLocation;
-using TRSM = DefinitionLibrary.Shared.IRemoteStorageManager;
-using TAC = DefinitionLibrary.Shared.IAuthenticationContext;
 
 namespace DefinitionLibrary.UI
 {
@@ -18,14 +15,14 @@ namespace DefinitionLibrary.UI
     /// </summary>
     public class ConnectionGroupViewModel : BaseViewModel
     {
-        private TLM selectedLocation;
+        private IRemoteStorageLocation selectedLocation;
         private string locationLabel;
         private bool isCollapsed;
         private bool showClientId;
 
-        private TRSM rsm;
-        private TAC authContext;
-        private Action<ConnectionGroupViewModel, TAC> removeGroupCallback;
+        private IRemoteStorageManager rsm;
+        private IAuthenticationContext authContext;
+        private Action<ConnectionGroupViewModel, IAuthenticationContext> removeGroupCallback;
 
         internal event EventHandler<AddNewUrlWindowArgs> OnAddNewLocation;
         internal event EventHandler<DiscoverLocationsWindowArgs> OnDiscoverLocations;
@@ -62,9 +59,9 @@ namespace DefinitionLibrary.UI
         /// Only the context is null-checked here; a context without user info will throw.
         /// </summary>
         public string Login => authContext?.UserInfo.Login;
-        public ObservableCollection<TLM> Locations { get; set; } = new ObservableCollection<TLM>();
+        public ObservableCollection<IRemoteStorageLocation> Locations { get; set; } = new ObservableCollection<IRemoteStorageLocation>();
 
-        public TLM SelectedLocation
+        public IRemoteStorageLocation SelectedLocation
         {
             get
             {
@@ -159,7 +156,7 @@ namespace DefinitionLibrary.UI
         /// </summary>
         internal bool MultipleAllowed => authContext.AuthenticationContextType.Eq(UIHelper.contextTypeFileSystem);
         public bool IsAuthenticated => authContext.State == AuthState.Authenticated;
-        public ConnectionGroupViewModel(TRSM rsm, TAC ac, Action<ConnectionGroupViewModel, TAC> removeGroupCallback, string locationLabel = null)
+        public ConnectionGroupViewModel(IRemoteStorageManager rsm, IAuthenticationContext ac, Action<ConnectionGroupViewModel, IAuthenticationContext> removeGroupCallback, string locationLabel = null)
         {
             this.rsm = rsm;
             authContext = ac;
@@ -180,12 +177,12 @@ namespace DefinitionLibrary.UI
             // the context's type name.
             showClientId = !contextTypeName.Contains("FileSystem");
 
-            List<TLM> locations = rsm.GetRemoteStorageLocations(ac);
+            List<IRemoteStorageLocation> locations = rsm.GetRemoteStorageLocations(ac);
             if (locations != null)
             {
                 // When the manager returns null the empty collection created at declaration is
                 // kept, so bindings never see null.
-                Locations = new ObservableCollection<TLM>(locations);
+                Locations = new ObservableCollection<IRemoteStorageLocation>(locations);
             }
 
             // Raised so that bindings made before construction finished pick up the initial state.
@@ -289,7 +286,7 @@ namespace DefinitionLibrary.UI
         /// A null array is ignored; the list is then re-read from the manager rather than appended
         /// to, so it matches what the manager actually stored.
         /// </summary>
-        internal void AddNewConnections(params TLM[] newConnections)
+        internal void AddNewConnections(params IRemoteStorageLocation[] newConnections)
         {
             if (newConnections == null)
             {
@@ -300,7 +297,7 @@ namespace DefinitionLibrary.UI
 
             // A new collection replaces the old one, so Locations must be raised explicitly for
             // bindings to follow.
-            Locations = new ObservableCollection<TLM>(rsm.GetRemoteStorageLocations(authContext));
+            Locations = new ObservableCollection<IRemoteStorageLocation>(rsm.GetRemoteStorageLocations(authContext));
             OnPropertyChanged(nameof(Locations));
             OnPropertyChanged(nameof(LocationsSummaryText));
         }
@@ -320,13 +317,13 @@ namespace DefinitionLibrary.UI
         /// <summary>
         /// Removes a single location and reloads the list; a null reload keeps the old list.
         /// </summary>
-        internal void RemoveConnection(TLM location)
+        internal void RemoveConnection(IRemoteStorageLocation location)
         {
-            rsm.RemoveLocation(authContext, new TLM[] { location });
-            List<TLM> locations = rsm.GetRemoteStorageLocations(authContext);
+            rsm.RemoveLocation(authContext, new IRemoteStorageLocation[] { location });
+            List<IRemoteStorageLocation> locations = rsm.GetRemoteStorageLocations(authContext);
             if (locations != null)
             {
-                Locations = new ObservableCollection<TLM>(locations);
+                Locations = new ObservableCollection<IRemoteStorageLocation>(locations);
             }
             OnPropertyChanged(nameof(Locations));
             OnPropertyChanged(nameof(LocationsSummaryText));

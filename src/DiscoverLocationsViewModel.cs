@@ -1,3 +1,4 @@
+using DefinitionLibrary.Shared;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -6,10 +7,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using Eto.Forms;
-using TFL = DefinitionLibrary.Shared.IFileLogger;
-using TLM = DefinitionLibrary.Shared.IRemoteStorageLocation;
-using TAC = DefinitionLibrary.Shared.IAuthenticationContext;
-using TAS = DefinitionLibrary.Shared.AuthState;
 
 namespace DefinitionLibrary.UI
 {
@@ -22,14 +19,14 @@ namespace DefinitionLibrary.UI
         private ObservableCollection<Shared.IDiscoveredLocation> discoveredLocations;
         private IList<Shared.IDiscoveredLocation> selectedLocations = new List<Shared.IDiscoveredLocation>();
         private string uriDescriptor;
-        private TAC authContext;
-        private Func<TAC, string, bool, TLM> locationFactoryFn;
+        private IAuthenticationContext authContext;
+        private Func<IAuthenticationContext, string, bool, IRemoteStorageLocation> locationFactoryFn;
         private bool hasSelectedItems;
         private string discoveryStatusStr;
         private string uriToolTip;
         private Func<List<string>> getCurrentUrlsFn;
         
-        public event Action<List<TLM>> OnConfirm;
+        public event Action<List<IRemoteStorageLocation>> OnConfirm;
         public event Action OnCancel;
 
         public ICommand ConfirmCommand { get; }
@@ -102,8 +99,8 @@ namespace DefinitionLibrary.UI
         {
         }
 
-        public DiscoverLocationsViewModel(TAC authContext, Func<TAC, string, bool, TLM> locationFactoryFn,
-            string uriDescriptor, string uriToolTip, Func<List<string>> getCurrentUrlsFn, TFL logger)
+        public DiscoverLocationsViewModel(IAuthenticationContext authContext, Func<IAuthenticationContext, string, bool, IRemoteStorageLocation> locationFactoryFn,
+            string uriDescriptor, string uriToolTip, Func<List<string>> getCurrentUrlsFn, IFileLogger logger)
         {
             this.uriDescriptor = uriDescriptor;
             this.authContext = authContext;
@@ -186,7 +183,7 @@ namespace DefinitionLibrary.UI
         /// </summary>
         private async void Confirm()
         {
-            List<TLM> retStorageLocations = null;
+            List<IRemoteStorageLocation> retStorageLocations = null;
             if (selectedLocations != null && selectedLocations.Count() > 0)
             {
                 DiscoveryStatusStr = "Preparing location ...";
@@ -195,13 +192,13 @@ namespace DefinitionLibrary.UI
                 List<Shared.IDiscoveredLocation> discoveredLocations = selectedLocations.Where(sc => sc != null).ToList();
                 HasSelectedItems = false;
 
-                List<TLM> inaccessible = new List<TLM>();
+                List<IRemoteStorageLocation> inaccessible = new List<IRemoteStorageLocation>();
 
                 foreach (Shared.IDiscoveredLocation dl in discoveredLocations)
                 {
                     // Each URL is turned into a location; a null result is skipped without being
                     // reported.
-                    TLM newStorageLocation = locationFactoryFn.Invoke(authContext, dl.Url, true);
+                    IRemoteStorageLocation newStorageLocation = locationFactoryFn.Invoke(authContext, dl.Url, true);
                     if (newStorageLocation != null)
                     {
                         if (newStorageLocation.StorageAccessType == Shared.StorageAccessType.NotYetSet)
@@ -214,7 +211,7 @@ namespace DefinitionLibrary.UI
                         {
                             if (retStorageLocations == null)
                             {
-                                retStorageLocations = new List<TLM>();
+                                retStorageLocations = new List<IRemoteStorageLocation>();
                             }
                             retStorageLocations.Add(newStorageLocation);
                         }

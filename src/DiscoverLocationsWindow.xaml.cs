@@ -1,12 +1,10 @@
+using DefinitionLibrary.Shared;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using TAC = DefinitionLibrary.Shared.IAuthenticationContext;
-using TLM = DefinitionLibrary.Shared.IRemoteStorageLocation;
-using TFL = DefinitionLibrary.Shared.IFileLogger;
 
 namespace DefinitionLibrary.UI
 {
@@ -18,10 +16,10 @@ namespace DefinitionLibrary.UI
         /// <summary>
         /// Set on OK to the accessible picks, and to null on cancel.
         /// </summary>
-        public List<TLM> NewLocations { get; private set; }
+        public List<IRemoteStorageLocation> NewLocations { get; private set; }
 
-        public DiscoverLocationsWindow(TAC authContext, Func<TAC, string, bool, TLM> locationFactoryFn,
-            string uriDescriptor, string uriToolTip, Func<List<string>> getCurrentUrlsFn, TFL logger)
+        public DiscoverLocationsWindow(IAuthenticationContext authContext, Func<IAuthenticationContext, string, bool, IRemoteStorageLocation> locationFactoryFn,
+            string uriDescriptor, string uriToolTip, Func<List<string>> getCurrentUrlsFn, IFileLogger logger)
         {
             InitializeComponent();
 
@@ -47,7 +45,7 @@ namespace DefinitionLibrary.UI
             }
         }
 
-        private void OnConfirm(List<TLM> newStorageLocations)
+        private void OnConfirm(List<IRemoteStorageLocation> newStorageLocations)
         {
             // DialogResult can be set only on a window shown with ShowDialog.
             DialogResult = true;

@@ -7,7 +7,6 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
-using WpfRelayCommand = System.Windows.Input.ICommand;
 
 
 
@@ -34,7 +33,7 @@ namespace DefinitionLibrary.UI
             Changed_WindowToLoader?.Invoke(this, ru);
         }
 
-        public WpfRelayCommand ReturnToOriginalViewCommand { get; }
+        public ICommand ReturnToOriginalViewCommand { get; }
 
         private bool isLoading = true;
         private string loadingMessage = "Loading ...";
