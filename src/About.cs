@@ -45,10 +45,10 @@ namespace DefinitionLibrary.UI
             {
                 // Appends rather than replaces, so any handler already on Close still runs before
                 // the window closes.
-                viewModel.Close = viewModel.Close + new Action(() => 
+                viewModel.Close += () => 
                 { 
                     this.Close(); 
-                });
+                };
             }
         }
 

@@ -15,9 +15,9 @@ namespace DefinitionLibrary.UI
     {
         public IAuthenticationContext CreatedContext => ((AddAuthContextViewModel)DataContext).NewContext;
         public string LocationLabel => ((AddAuthContextViewModel)DataContext).ConnectionLabel;
-        private nint rhinoAppWindowHandle;
+        private IntPtr rhinoAppWindowHandle;
         IFileLogger logger;
-        public AddAuthContextWindow(bool showFileSystem, Func<string, string, string, string, IAuthenticationContext> authContextFactoryFn, List<AuthClientInfo> existingClientInfo, Dictionary<string, string> contextTypeByListValue, nint rhinoAppWindowHandle, IFileLogger logger)
+        public AddAuthContextWindow(bool showFileSystem, Func<string, string, string, string, IAuthenticationContext> authContextFactoryFn, List<AuthClientInfo> existingClientInfo, Dictionary<string, string> contextTypeByListValue, IntPtr rhinoAppWindowHandle, IFileLogger logger)
         {
             InitializeComponent();
             this.rhinoAppWindowHandle = rhinoAppWindowHandle;

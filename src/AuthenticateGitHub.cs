@@ -42,7 +42,7 @@ namespace DefinitionLibrary.UI
 			{
 				// Close is wired before Load starts, because Load may close the window itself once
 				// sign-in succeeds.
-				viewModel.Close = viewModel.Close + new Action(() => { this.Close(); });
+				viewModel.Close += () => { this.Close(); };
 
 				// Load is async void and returns at its first await; the window stays open while
 				// sign-in runs.

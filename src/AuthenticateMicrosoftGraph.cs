@@ -41,7 +41,7 @@ namespace DefinitionLibrary.UI
 			if (viewModel != null)
 			{
 				// Must happen before Load, which invokes Close on success with nothing to explain.
-				viewModel.Close = viewModel.Close + new Action(() => { this.Close(); });
+				viewModel.Close += () => { this.Close(); };
 
 				viewModel.Load();
 			}

@@ -33,11 +33,11 @@ namespace DefinitionLibrary.UI
             ChangeOwnerViewModel viewModel = this.DataContext as ChangeOwnerViewModel;
             if (viewModel != null)
             {
-                viewModel.CloseAction = viewModel.CloseAction + new Action<bool?>((result) =>
+                viewModel.CloseAction += (result) =>
                 {
                     this.DialogResult = result;
                     this.Close();
-                });
+                };
 
                 viewModel.Load();
             }

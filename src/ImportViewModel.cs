@@ -1066,20 +1066,20 @@ namespace DefinitionLibrary.UI
                 // Positions continue from the current list size, so each new entry's position
                 // equals its index after mds.Add.
                 int newIndex = mds.Count;
-                foreach(var reslt in mdres)
+                foreach(var result in mdres)
                 {
-                    mds.Add(reslt.Item1);
+                    mds.Add(result.Item1);
                     // A negative location index means the entry has no location. It then gets no
                     // location mapping, but it is still added to mds.
-                    if(reslt.Item2 >= 0)
+                    if(result.Item2 >= 0)
                     {
-                        mdIndicesByLocationIndex.Upsert(reslt.Item2, newIndex);
-                        locationIndexByMdIndex.Upsert(newIndex, reslt.Item2);
-                        if(!locationIdByLocationIndex.ContainsKey(reslt.Item2))
-                            locationIdByLocationIndex.Add(reslt.Item2, rsm.GetLocationByIndex(reslt.Item2).LocationId);
+                        mdIndicesByLocationIndex.Upsert(result.Item2, newIndex);
+                        locationIndexByMdIndex.Upsert(newIndex, result.Item2);
+                        if(!locationIdByLocationIndex.ContainsKey(result.Item2))
+                            locationIdByLocationIndex.Add(result.Item2, rsm.GetLocationByIndex(result.Item2).LocationId);
                         // Location ids are stored with slashes trimmed and lower-cased. The
                         // location filter in UpdateSearch looks them up by currentLocation.Url.
-                        mdIndicesByLocationId.Upsert(locationIdByLocationIndex[reslt.Item2].Trim('/').ToLower(), newIndex);
+                        mdIndicesByLocationId.Upsert(locationIdByLocationIndex[result.Item2].Trim('/').ToLower(), newIndex);
                     }
                     newIndex++;
                 }
@@ -1567,10 +1567,10 @@ namespace DefinitionLibrary.UI
                 {
                     // Nested revisions are deduplicated by slug and version, keeping the first of
                     // each pair.
-                    var latestRevisons = downloadResult.Hierarchy.RootDocumentNode.DescendantDocumentNodes
+                    var latestRevisions = downloadResult.Hierarchy.RootDocumentNode.DescendantDocumentNodes
                         ?.Select(dn => dn.Revision)?.Where(r => r != null)?.GroupBy(r => new { r.Slug, r.Version })
                         ?.Select(g => g.FirstOrDefault());
-                    RaiseClusterImported(downloadResult.Hierarchy.RootDocumentNode.Revision, latestRevisons, 
+                    RaiseClusterImported(downloadResult.Hierarchy.RootDocumentNode.Revision, latestRevisions, 
                         instanceId.Value, resultItemHistory.Max(h => h.Version) - resultItemHistorySelection.Version);
                     NoteAtBottom = string.Format("Successfully imported {0} v{1}", selectedSearchResult.Name, resultItemHistorySelection.Version);
                 }
@@ -1615,10 +1615,10 @@ namespace DefinitionLibrary.UI
 
                 if(instanceId != null)
                 {
-                    var latestRevisons = downloadResult.Hierarchy.RootDocumentNode.DescendantDocumentNodes
+                    var latestRevisions = downloadResult.Hierarchy.RootDocumentNode.DescendantDocumentNodes
                         ?.Select(dn => dn.Revision)?.Where(r => r != null)?.GroupBy(r => new { r.Slug, r.Version })
                         ?.Select(g => g.FirstOrDefault());
-                    RaiseHopsImported(downloadResult.Hierarchy.RootDocumentNode.Revision, latestRevisons, 
+                    RaiseHopsImported(downloadResult.Hierarchy.RootDocumentNode.Revision, latestRevisions, 
                         instanceId.Value, resultItemHistory.Max(h => h.Version) - resultItemHistorySelection.Version);
                     NoteAtBottom = string.Format("Successfully imported {0} v{1}", selectedSearchResult.Name, resultItemHistorySelection.Version);
                 }
@@ -1662,10 +1662,10 @@ namespace DefinitionLibrary.UI
                     colourString, snvString, logger);
                 if(instanceIds != null && instanceIds.Any())
                 {
-                    var latestRevisons = downloadHierarchyResult.Hierarchy.RootDocumentNode.DescendantDocumentNodes
+                    var latestRevisions = downloadHierarchyResult.Hierarchy.RootDocumentNode.DescendantDocumentNodes
                         ?.Select(dn => dn.Revision)?.Where(r => r != null)?.GroupBy(r => new { r.Slug, r.Version })
                         ?.Select(g => g.FirstOrDefault());
-                    RaiseSnippetImported(downloadHierarchyResult.Hierarchy.RootDocumentNode.Revision, latestRevisons, instanceIds);
+                    RaiseSnippetImported(downloadHierarchyResult.Hierarchy.RootDocumentNode.Revision, latestRevisions, instanceIds);
                     NoteAtBottom = string.Format("Successfully imported {0} v{1}", selectedSearchResult.Name, resultItemHistorySelection.Version);
                 }
                 isImportingSnippet = false;

@@ -285,8 +285,7 @@ namespace DefinitionLibrary.UI
                     return null;
                 }
 
-                var tr = distinctTraversals.Select(t => string.Join(" → ", t)).Distinct().ToList();
-                return tr;
+                return distinctTraversals.Select(t => string.Join(" → ", t)).Distinct().ToList();
             }
         }
 
@@ -862,10 +861,10 @@ namespace DefinitionLibrary.UI
 
             // Publish progress may report from a background thread, so each log line is marshalled
             // to the UI thread before touching bound properties.
-            cc.LogCallback = new Action<string>((l) =>
+            cc.LogCallback = (l) =>
             {
                 Helper.RunOnUiThread(() => updateLogOnUi(l));
-            });
+            };
 
             // The published event is raised only when the context reports success. The row is
             // still refreshed and the parent callback still awaited on failure, so an errored row

@@ -607,7 +607,7 @@ namespace DefinitionLibrary.UI
                 rsm.Add(newContext, Array.Empty<IRemoteStorageLocation>());
                 rsm.SetLabel(newContext, label);
 
-                var connGroup = new ConnectionGroupViewModel(rsm, newContext, new Action<ConnectionGroupViewModel, IAuthenticationContext>(RemoveGroup), label);
+                var connGroup = new ConnectionGroupViewModel(rsm, newContext, RemoveGroup, label);
                 ConnGroups.Add(connGroup);
 
                 altered = true;

@@ -270,9 +270,9 @@ namespace DefinitionLibrary.UI
                 // direction is chosen.
                 var suffix = (Cand.Downstream?.Count ?? 0) > 0 ? string.Format(" ({0} dependent other clusters)", Cand.Downstream.Count) : "";
                 var versions = Math.Abs(versionSelectedToCurrDiff);
-                var suffix2 = versions == 1 ? "" : "s";
+                var pluralSuffix = versions == 1 ? "" : "s";
                 if (selectedMetaData == null) return "";
-                return (versionSelectedToCurrDiff < 0 ? string.Format("Roll back {0} version{1}", versions, suffix2) : versionSelectedToCurrDiff > 0 ? string.Format("Roll forward {0} version{1}", versions, suffix2) : (Cand.ChangeProgress == ChangeProgress.Finished ? string.Format("Changed from {0}{1}", originalVersion, originallyChanged ? "*" : "") : Cand.ContainerNodes.Any(cn => cn.DocumentNode.IsModified || cn.DocumentNode.HasModifiedDescendants) ? "Revert to published repository version" : "")) + suffix;
+                return (versionSelectedToCurrDiff < 0 ? string.Format("Roll back {0} version{1}", versions, pluralSuffix) : versionSelectedToCurrDiff > 0 ? string.Format("Roll forward {0} version{1}", versions, pluralSuffix) : (Cand.ChangeProgress == ChangeProgress.Finished ? string.Format("Changed from {0}{1}", originalVersion, originallyChanged ? "*" : "") : Cand.ContainerNodes.Any(cn => cn.DocumentNode.IsModified || cn.DocumentNode.HasModifiedDescendants) ? "Revert to published repository version" : "")) + suffix;
             }
         }
         public Visibility ChangeProgressVisibility { get => ChangeVisibility.Not(); }
@@ -369,13 +369,13 @@ namespace DefinitionLibrary.UI
             };
 
             // NOTE: logging the change
-            cc.LogCallback = new Action<string>(l =>
+            cc.LogCallback = l =>
             {
                 Helper.RunOnUiThread(() =>
                 {
                     updateLogOnUi(l);
                 }, true);
-            });
+            };
 
             // Ancestor instance ids are gathered before the change runs, so they describe the
             // structure as it was when the user acted.
@@ -389,8 +389,8 @@ namespace DefinitionLibrary.UI
                 await UpdateViewModelCallback(this);
                 // The first entry carries how far the chosen version sits below the highest. For
                 // example, with highest 9 and chosen 7 this is 2; choosing the highest gives 0.
-                var changeMade1 = new Tuple<Guid, SlugNameVersion, int, string>(changedGuidRevisions[0].Item1, changedGuidRevisions[0].Item2, highestVersion - selectedMetaData.MetaData.Version, changedGuidRevisions[0].Item2.Url);
-                var updates = new List<Tuple<Guid, SlugNameVersion, int, string>>() { changeMade1 };
+                var firstChange = new Tuple<Guid, SlugNameVersion, int, string>(changedGuidRevisions[0].Item1, changedGuidRevisions[0].Item2, highestVersion - selectedMetaData.MetaData.Version, changedGuidRevisions[0].Item2.Url);
+                var updates = new List<Tuple<Guid, SlugNameVersion, int, string>>() { firstChange };
                 if (changedGuidRevisions.Count > 1)
                 {
                     for (int i = 1; i < changedGuidRevisions.Count; i++)

@@ -143,7 +143,7 @@ namespace DefinitionLibrary.UI
 
             // Candidates call this after navigating, so that the return-to-home button can show or
             // hide.
-            Action navigationCallback = new Action( () => OnPropertyChanged(nameof(ReturnToHomeVisibility)));
+            Action navigationCallback = () => OnPropertyChanged(nameof(ReturnToHomeVisibility));
 
             bool prepared = false;
             if (Prepare != null)
